@@ -164,41 +164,42 @@ namespace MainProject
 								return;
 							}
 
-							if (string.IsNullOrEmpty(mittente))
-								mittente = emailMittente.Substring(0, emailMittente.IndexOf('@'));
-
-							MailAddress FROM = new MailAddress( emailMittente, mittente );
-
-							smtp.Host = server;
-							smtp.Port = port;
-
-							if (!string.IsNullOrEmpty(user))
-							{
-							   NetworkCredential cre = new NetworkCredential(user, pass);
-							   smtp.UseDefaultCredentials = false;
-							   smtp.Credentials = cre;
-							}
-
-							mailMessage.From = FROM;
-							mailMessage.Subject = oggetto;
-							// The body is always sent as HTML, even when it is plain text.
-							mailMessage.IsBodyHtml = true;
-							mailMessage.Body = testo;
-
-							for (int ix = 0; ix < A.Count; ix++)
-							  mailMessage.To.Add(A[ix]);
-
-							for (int ix = 0; ix < Cc.Count; ix++)
-							  mailMessage.CC.Add(Cc[ix]);
-
-							for (int ix = 0; ix < Ccn.Count; ix++)
-							  mailMessage.Bcc.Add(Ccn[ix]);
-
-							for (int ix = 0; ix < Allegati.Count; ix++)
-							  mailMessage.Attachments.Add(new Attachment(Allegati[ix]));
-
 							try
 							{
+							  if (string.IsNullOrEmpty(mittente))
+								  mittente = emailMittente.Substring(0, emailMittente.IndexOf('@'));
+
+							  MailAddress FROM = new MailAddress( emailMittente, mittente );
+
+							  smtp.Host = server;
+							  smtp.Port = port;
+
+							  if (!string.IsNullOrEmpty(user))
+							  {
+							     NetworkCredential cre = new NetworkCredential(user, pass);
+							     smtp.UseDefaultCredentials = false;
+							     smtp.Credentials = cre;
+							  }
+
+							  mailMessage.From = FROM;
+							  mailMessage.Subject = oggetto;
+							  // The body is always sent as HTML, even when it is plain text.
+							  mailMessage.IsBodyHtml = true;
+							  mailMessage.Body = testo;
+
+							  for (int ix = 0; ix < A.Count; ix++)
+							    mailMessage.To.Add(A[ix]);
+
+							  for (int ix = 0; ix < Cc.Count; ix++)
+							    mailMessage.CC.Add(Cc[ix]);
+
+							  for (int ix = 0; ix < Ccn.Count; ix++)
+							    mailMessage.Bcc.Add(Ccn[ix]);
+
+							  for (int ix = 0; ix < Allegati.Count; ix++)
+							    if (File.Exists(Allegati[ix]))
+							      mailMessage.Attachments.Add(new Attachment(Allegati[ix]));
+
 							  // SmtpClient.Timeout is in milliseconds. The argument is in seconds,
 							  // so 10 becomes 10000.
 							  smtp.Timeout = timeout * 1000;
@@ -269,42 +270,43 @@ namespace MainProject
 							{
 								using (MailMessage mailMessage = new MailMessage())
 								{
-									string fromEmail = Sostituisci(emailMittente, ref valori);
-									string fromName  = Sostituisci(mittente, ref valori);
-									if (string.IsNullOrEmpty(fromName))
-										fromName = fromEmail.Substring(0, fromEmail.IndexOf('@'));
-
-									MailAddress FROM = new MailAddress( fromEmail, fromName );
-
-									smtp.Host = server;
-									smtp.Port = port;
-
-									if (!string.IsNullOrEmpty(user))
-									{
-									   NetworkCredential cre = new NetworkCredential(user, pass);
-									   smtp.UseDefaultCredentials = false;
-									   smtp.Credentials = cre;
-									}
-
-									mailMessage.From = FROM;
-									mailMessage.Subject = Sostituisci(oggetto, ref valori);
-									mailMessage.IsBodyHtml = true;
-									mailMessage.Body = Sostituisci(testo, ref valori);
-
-									for (int ix = 0; ix < A.Count; ix++)
-									  mailMessage.To.Add(Sostituisci(A[ix], ref valori));
-
-									for (int ix = 0; ix < Cc.Count; ix++)
-									  mailMessage.CC.Add(Sostituisci(Cc[ix], ref valori));
-
-									for (int ix = 0; ix < Ccn.Count; ix++)
-									  mailMessage.Bcc.Add(Sostituisci(Ccn[ix], ref valori));
-
-									for (int ix = 0; ix < Allegati.Count; ix++)
-									  mailMessage.Attachments.Add(new Attachment(Sostituisci(Allegati[ix], ref valori)));
-
 									try
 									{
+									  string fromEmail = Sostituisci(emailMittente, ref valori);
+									  string fromName  = Sostituisci(mittente, ref valori);
+									  if (string.IsNullOrEmpty(fromName))
+										  fromName = fromEmail.Substring(0, fromEmail.IndexOf('@'));
+
+									  MailAddress FROM = new MailAddress( fromEmail, fromName );
+
+									  smtp.Host = server;
+									  smtp.Port = port;
+
+									  if (!string.IsNullOrEmpty(user))
+									  {
+									     NetworkCredential cre = new NetworkCredential(user, pass);
+									     smtp.UseDefaultCredentials = false;
+									     smtp.Credentials = cre;
+									  }
+
+									  mailMessage.From = FROM;
+									  mailMessage.Subject = Sostituisci(oggetto, ref valori);
+									  mailMessage.IsBodyHtml = true;
+									  mailMessage.Body = Sostituisci(testo, ref valori);
+
+									  for (int ix = 0; ix < A.Count; ix++)
+									    mailMessage.To.Add(Sostituisci(A[ix], ref valori));
+
+									  for (int ix = 0; ix < Cc.Count; ix++)
+									    mailMessage.CC.Add(Sostituisci(Cc[ix], ref valori));
+
+									  for (int ix = 0; ix < Ccn.Count; ix++)
+									    mailMessage.Bcc.Add(Sostituisci(Ccn[ix], ref valori));
+
+									  for (int ix = 0; ix < Allegati.Count; ix++)
+									    if (File.Exists(Sostituisci(Allegati[ix], ref valori)))
+									      mailMessage.Attachments.Add(new Attachment(Sostituisci(Allegati[ix], ref valori)));
+
 									  smtp.Timeout = timeout * 1000;
 									  smtp.Send(mailMessage);
 									  // Carriage return without newline overwrites the same
@@ -501,8 +503,8 @@ namespace MainProject
 			{
 				string s = dato.Substring(7);
 				// An attachment path that does not exist is skipped silently, not treated as an
-				// error.
-				if (File.Exists(s))
+				// error. A path with a {N} placeholder is kept, and checked again once a CSV row fills it in.
+				if (File.Exists(s) || s.Contains("{"))
 				  Allegati.Add(s);
 				return true;
 			}
@@ -556,6 +558,11 @@ namespace MainProject
 			if (dato.StartsWith("csvsep=", StringComparison.InvariantCultureIgnoreCase))
 			{
 				string s = dato.Substring(7);
+				if (s.Length == 0)
+				{
+					Console.WriteLine("ERROR" + Environment.NewLine + "CSV separator is missing");
+					return false;
+				}
 				// Only the first character is used as the delimiter.
 				csvSep = s[0];
 				return true;
