@@ -218,7 +218,7 @@ namespace MainProject
 							timer = timer.AddSeconds(attesaTraMessaggi);
 							long wait_end = timer.Ticks;
 							while (wait_end>DateTime.Now.Ticks)
-								System.Threading.Thread.Sleep(10);
+								Thread.Sleep(10);
 
 						}
 					}
@@ -327,7 +327,7 @@ namespace MainProject
 									timer = timer.AddSeconds(attesaTraMessaggi);
 									long wait_end = timer.Ticks;
 									while (wait_end>DateTime.Now.Ticks)
-										System.Threading.Thread.Sleep(10);
+										Thread.Sleep(10);
 
 								}
 							}
@@ -516,7 +516,7 @@ namespace MainProject
 				{
 					string pathAssoluto = Path.GetDirectoryName(Path.GetFullPath(s));
 
-					testo = System.IO.File.ReadAllText(s);
+					testo = File.ReadAllText(s);
 
 					// Only bodies starting with "<" are treated as HTML for image embedding. A
 					// leading space or byte-order mark text would bypass it.
@@ -603,8 +603,6 @@ namespace MainProject
 
 		private static string IncludiImgHtml(string txt, string path)
 		{
-			string newHtml = txt;
-
 			// This checks the static body rather than the txt parameter; the only caller sets the
 			// static body to the same text just before calling, so the two agree.
 			if (!testo.StartsWith("<", StringComparison.InvariantCultureIgnoreCase))
