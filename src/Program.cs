@@ -176,9 +176,8 @@ namespace MainProject
 
 							  if (!string.IsNullOrEmpty(user))
 							  {
-							     NetworkCredential cre = new NetworkCredential(user, pass);
 							     smtp.UseDefaultCredentials = false;
-							     smtp.Credentials = cre;
+							     smtp.Credentials = new NetworkCredential(user, pass);
 							  }
 
 							  mailMessage.From = FROM;
@@ -214,9 +213,7 @@ namespace MainProject
 
 							// Busy-waits in 10 ms steps until the wall-clock deadline. With
 							// wait=0, the deadline has already passed and no pause occurs.
-							DateTime timer = DateTime.Now;
-							timer = timer.AddSeconds(attesaTraMessaggi);
-							long wait_end = timer.Ticks;
+							long wait_end = DateTime.Now.AddSeconds(attesaTraMessaggi).Ticks;
 							while (wait_end>DateTime.Now.Ticks)
 								Thread.Sleep(10);
 
@@ -284,9 +281,8 @@ namespace MainProject
 
 									  if (!string.IsNullOrEmpty(user))
 									  {
-									     NetworkCredential cre = new NetworkCredential(user, pass);
 									     smtp.UseDefaultCredentials = false;
-									     smtp.Credentials = cre;
+									     smtp.Credentials = new NetworkCredential(user, pass);
 									  }
 
 									  mailMessage.From = FROM;
@@ -323,9 +319,7 @@ namespace MainProject
 									  break;
 									}
 
-									DateTime timer = DateTime.Now;
-									timer = timer.AddSeconds(attesaTraMessaggi);
-									long wait_end = timer.Ticks;
+									long wait_end = DateTime.Now.AddSeconds(attesaTraMessaggi).Ticks;
 									while (wait_end>DateTime.Now.Ticks)
 										Thread.Sleep(10);
 
